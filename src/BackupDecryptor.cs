@@ -222,7 +222,7 @@ namespace LibMobileDeviceInterop
 			try
 			{
 				/// Find path for Manifest.plist
-				var manifestDotPlistPath = Path.Combine(DataRootPath, "manifest.plist");
+				var manifestDotPlistPath = Path.Combine(DataRootPath, "Manifest.plist");
 				// Only logs here; the parse that follows throws and is caught below.
 				if (!File.Exists(manifestDotPlistPath))
 				{
@@ -395,7 +395,7 @@ namespace LibMobileDeviceInterop
 			try
 			{
 				/// Find path for Manifest.plist
-				var manifestDotPlistPath = Path.Combine(DataRootPath, "manifest.plist");
+				var manifestDotPlistPath = Path.Combine(DataRootPath, "Manifest.plist");
 				if (!File.Exists(manifestDotPlistPath))
 				{
 					_logger.LogError($"Cannot parse keybag data, as the required file 'manifest.plist' was not available at the expected path '{manifestDotPlistPath}'");

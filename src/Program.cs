@@ -1298,11 +1298,11 @@ namespace LibMobileDeviceInterop
             {
                 if (_isNetworkDevice)
                 {
-                    appleHelper.TargetDevice = appleHelper.TryListDevices().FirstOrDefault(x => x.SerialNumber == _targetUDID && x.ConnectionType == ConnectionMedium.Wifi);
+                    appleHelper.TargetDevice = appleHelper.TryListDevices().FirstOrDefault(x => x.SerialNumber == _targetUDID && x.ConnectionType == ConnectionMedium.Network);
                 }
                 else
                 {
-                    appleHelper.TargetDevice = appleHelper.TryListDevices().FirstOrDefault(x => x.SerialNumber == _targetUDID && x.ConnectionType == ConnectionMedium.USB);
+                    appleHelper.TargetDevice = appleHelper.TryListDevices().FirstOrDefault(x => x.SerialNumber == _targetUDID && x.ConnectionType == ConnectionMedium.Usb);
                 }
 
                 appleHelper.BackupOutputDirectoryPath = _outputDirectoryPath;

@@ -1,0 +1,86 @@
+using System.Diagnostics;
+using Claunia.PropertyList;
+
+namespace Tests;
+
+/// <summary>
+/// A temporary folder holding stand-in device folders (IDEVICE_STUB_DIR) and an output folder,
+/// and a way to run the built program against them, with stubs/bin first on PATH.
+/// </summary>
+sealed class Workspace : IDisposable
+{
+    static readonly string StubPrograms = FindStubPrograms();
+
+    public string Root { get; } = Directory.CreateTempSubdirectory("program-tests-").FullName;
+    public string Devices => Path.Combine(Root, "devices");
+    public string Output => Path.Combine(Root, "out");
+
+    public string DeviceFolder(string udid) => Path.Combine(Devices, udid);
+
+    /// <summary>Writes a device folder with a Device.plist holding what the program reads.</summary>
+    public string AddDevice(string udid, string connection = "USB", string simGid1 = "FF")
+    {
+        NSDictionary sim = new NSDictionary { { "CFBundleIdentifier", "com.apple.Carrier" }, { "SIMGID1", simGid1 } };
+        NSDictionary values = new NSDictionary
+        {
+            { "DeviceClass", "iPhone" }, { "DeviceName", $"Phone {udid}" }, { "DieID", "1234" },
+            { "ProductName", "iPhone OS" }, { "ProductType", "iPhone12,1" },
+            { "HumanReadableProductVersionString", "17.4" }, { "SerialNumber", $"SN{udid}" },
+            { "BatteryCurrentCapacity", 80 }, { "BatteryIsCharging", true }, { "HasBattery", true },
+            { "CarrierBundleInfoArray", new NSArray(sim) },
+            { "WillEncrypt", false }, { "EnableWifiConnections", false },
+        };
+        NSDictionary metadata = new NSDictionary { { "itemName", "Notes" }, { "softwareVersionExternalIdentifier", 42 } };
+        NSDictionary application = new NSDictionary
+        {
+            { "CFBundleIdentifier", "com.example.notes" }, { "CFBundleExecutable", "Notes" },
+            { "iTunesMetadata", new NSData(BinaryPropertyListWriter.WriteToArray(metadata)) },
+        };
+        NSDictionary device = new NSDictionary
+        {
+            { "ConnectionType", connection }, { "Values", values },
+            { "DiskUsage", new NSDictionary { { "TotalDiskCapacity", 64000000000 } } },
+            { "Applications", new NSArray(application) },
+        };
+
+        string folder = DeviceFolder(udid);
+        Directory.CreateDirectory(folder);
+        PropertyListParser.SaveAsXml(device, new FileInfo(Path.Combine(folder, "Device.plist")));
+        return folder;
+    }
+
+    /// <summary>Runs `dotnet Program.dll ARGS` here; gives its exit code and all it printed.</summary>
+    public (int ExitCode, string Output) Run(params string[] args)
+    {
+        ProcessStartInfo start = new ProcessStartInfo("dotnet")
+        {
+            RedirectStandardOutput = true,
+            RedirectStandardError = true,
+            WorkingDirectory = Root,
+        };
+        start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "Program.dll"));
+        foreach (string arg in args)
+            start.ArgumentList.Add(arg);
+        start.Environment["PATH"] = StubPrograms + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH");
+        start.Environment["IDEVICE_STUB_DIR"] = Devices;
+
+        using Process process = Process.Start(start)!;
+        Task<string> errors = process.StandardError.ReadToEndAsync();
+        string output = process.StandardOutput.ReadToEnd();
+        process.WaitForExit();
+        return (process.ExitCode, output + errors.Result);
+    }
+
+    public string OutputFile(string name) => File.ReadAllText(Path.Combine(Output, name));
+
+    static string FindStubPrograms()
+    {
+        for (DirectoryInfo? folder = new DirectoryInfo(AppContext.BaseDirectory); folder != null; folder = folder.Parent)
+            if (Directory.Exists(Path.Combine(folder.FullName, "stubs", "bin")))
+                return Path.Combine(folder.FullName, "stubs", "bin");
+
+        throw new DirectoryNotFoundException("stubs/bin was not found above the test's folder");
+    }
+
+    public void Dispose() => Directory.Delete(Root, true);
+}
