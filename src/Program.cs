@@ -370,6 +370,10 @@ namespace LibMobileDeviceInterop
                 //Application documents
                 string documentsDirectoryPathOfBackup = Path.Combine(_outputDirectoryPath, $"{_targetUDID}-Application-Documents");
 
+                //Backup
+                if (Directory.Exists(conduitOutputDirectory))
+                    Directory.Move(conduitOutputDirectory, backupDirectoryPath);
+
                 //Move files
                 progressTracker.SubOperation = "Moving AFC data";
                 progressTracker.UpdateProgress();
