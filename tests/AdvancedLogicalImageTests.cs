@@ -53,8 +53,7 @@ public class AdvancedLogicalImageTests
         AssertHoldsTheImage(workspace);
         string image = Path.Combine(workspace.Output, "USB1-Advanced-Logical");
         using ZipArchive zip = ZipFile.OpenRead(Path.Combine(workspace.Output, "USB1-Advanced-Logical.zip"));
-        Assert.Equal(Directory.GetFiles(image, "*", SearchOption.AllDirectories).Select(x => Path.GetRelativePath(image, x)).Order(),
-            zip.Entries.Where(x => x.Name != "").Select(x => x.FullName).Order());
+        Assert.Equal(Workspace.FilesUnder(image), zip.Entries.Where(x => x.Name != "").Select(x => x.FullName).Order(StringComparer.Ordinal));
     }
 
     [Fact]

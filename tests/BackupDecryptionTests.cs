@@ -31,6 +31,7 @@ public class FilterByCategoryTests : IDisposable
 {
     static readonly string CategoriesPath = Path.Combine(AppContext.BaseDirectory, "CategoriesFilter.txt");
     readonly string _shippedCategories = File.ReadAllText(CategoriesPath);
+    readonly DateTime _shippedTime = File.GetLastWriteTime(CategoriesPath);
     readonly Workspace _workspace = new Workspace();
 
     public FilterByCategoryTests()
@@ -42,6 +43,7 @@ public class FilterByCategoryTests : IDisposable
     public void Dispose()
     {
         File.WriteAllText(CategoriesPath, _shippedCategories);
+        File.SetLastWriteTime(CategoriesPath, _shippedTime);
         _workspace.Dispose();
     }
 
@@ -58,8 +60,7 @@ public class FilterByCategoryTests : IDisposable
             "private/var/mobile/Containers/Shared/AppGroup/group.net.whatsapp.WhatsApp.shared/Library/Documents/shared.txt",
             "private/var/mobile/Library/SMS/sms.db",
         };
-        Assert.Equal(expected, Directory.GetFiles(filtered, "*", SearchOption.AllDirectories)
-            .Select(x => Path.GetRelativePath(filtered, x)).OrderBy(x => x, StringComparer.Ordinal));
+        Assert.Equal(expected, Workspace.FilesUnder(filtered));
         Assert.Equal("messages", File.ReadAllText(Path.Combine(filtered, expected[2])));
         Assert.Equal("chat", File.ReadAllText(Path.Combine(filtered, expected[0])));
 
@@ -73,7 +74,7 @@ public class FilterByCategoryTests : IDisposable
         var (_, output) = _workspace.Run("--fbc", "-u", "USB1", "-o", _workspace.Output, "--bp", "guess");
 
         Assert.Contains("could not be decrypted using the provided password", output);
-        Assert.Empty(Directory.GetFiles(Path.Combine(_workspace.Output, "USB1_filtered"), "*", SearchOption.AllDirectories));
+        Assert.Empty(Workspace.FilesUnder(Path.Combine(_workspace.Output, "USB1_filtered")));
     }
 
     [Fact]
@@ -103,8 +104,7 @@ public class ApplicationDocumentsTests
             "net.whatsapp.WhatsApp.shared/Library/Documents/shared.txt",
             "net.whatsapp.WhatsApp/Documents/chat.txt",
         };
-        Assert.Equal(expected, Directory.GetFiles(documents, "*", SearchOption.AllDirectories)
-            .Select(x => Path.GetRelativePath(documents, x)).OrderBy(x => x, StringComparer.Ordinal));
+        Assert.Equal(expected, Workspace.FilesUnder(documents));
         Assert.Equal("shared", File.ReadAllText(Path.Combine(documents, expected[1])));
     }
 

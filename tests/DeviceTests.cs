@@ -71,7 +71,7 @@ public class DeviceTests
         JObject info = JObject.Parse(workspace.OutputFile("USB1-Advanced-Information.json"));
         List<string> keys = info.Properties().Select(x => x.Name).ToList();
         Assert.Equal(13, keys.Count);
-        Assert.Equal(keys.OrderBy(x => x, StringComparer.Ordinal), keys);
+        Assert.Equal(keys.Order(), keys);
         Assert.Equal("Phone USB1", (string?)info["DeviceName"]);
         Assert.Equal("FF", (string?)info["CarrierBundleInfoArray"]![0]!["SIMGID1"]);
         Assert.Contains("\"DeviceName\": \"Phone USB1\"", printed);

@@ -73,6 +73,10 @@ sealed class Workspace : IDisposable
 
     public string OutputFile(string name) => File.ReadAllText(Path.Combine(Output, name));
 
+    /// <summary>Every file under the folder, relative to it, in ordinal order.</summary>
+    public static IEnumerable<string> FilesUnder(string folder) =>
+        Directory.GetFiles(folder, "*", SearchOption.AllDirectories).Select(x => Path.GetRelativePath(folder, x)).Order(StringComparer.Ordinal);
+
     static string FindStubPrograms()
     {
         for (DirectoryInfo? folder = new DirectoryInfo(AppContext.BaseDirectory); folder != null; folder = folder.Parent)
