@@ -121,20 +121,21 @@ namespace MobileConnector.Helpers
             if (device == null)
                 return false;
 
-            isEnabled = Values(device).ObjectForKey("WillEncrypt") is NSNumber willEncrypt && willEncrypt.ToBool();
+            isEnabled = WillEncrypt(device);
             return true;
         }
+
+        static bool WillEncrypt(NSDictionary device) => Values(device).ObjectForKey("WillEncrypt") is NSNumber willEncrypt && willEncrypt.ToBool();
 
         public bool TryEnableEncryption(ref string error)
         {
             NSDictionary device = LoadDevice(TargetDevice?.SerialNumber);
-            bool isEnabled = false;
 
             if (device == null)
                 error = "No target device is attached";
             else if (string.IsNullOrEmpty(EncryptionKey))
                 error = "No encryption key was given";
-            else if (TryCheckDeviceBackupEncryptionStatus(ref isEnabled) && isEnabled)
+            else if (WillEncrypt(device))
                 error = "Backup encryption is already enabled";
             else
             {
@@ -150,11 +151,10 @@ namespace MobileConnector.Helpers
         public bool TryDisableEncryption(ref string error)
         {
             NSDictionary device = LoadDevice(TargetDevice?.SerialNumber);
-            bool isEnabled = false;
 
             if (device == null)
                 error = "No target device is attached";
-            else if (!TryCheckDeviceBackupEncryptionStatus(ref isEnabled) || !isEnabled)
+            else if (!WillEncrypt(device))
                 error = "Backup encryption is not enabled";
             else if (device.ObjectForKey("BackupPassword")?.ToString() != EncryptionKey)
                 error = "The password is incorrect";
