@@ -1,5 +1,5 @@
 // Stand-ins for the maker's MobileConnector device and AFC handler types and the connection enum,
-// which cannot be had here. A device is a folder under IDEVICE_STUB_DIR (see StubDevice).
+// which cannot be had here. A device is a folder under IDEVICE_STUB_DIR (see the top of AppleHelper.cs).
 using System;
 using System.Collections.Generic;
 
