@@ -25,7 +25,7 @@ namespace LibMobileDeviceInterop
         #region Patterns
 
         private static readonly string _backupModePattern = @"^(Full|Incremental) backup mode.$";
-        private static readonly string _individualFileBackupProgressPattern = @"^\[[= ]*\]\s*(\d+\%)\s*\((\d+\.?\d+?\s*\w+)\/(\d+\.?\d+\s*\w+)\)";
+        private static readonly string _individualFileBackupProgressPattern = @"^\[[= ]*\]\s*(\d+\%)\s*\((\d+\.?\d*?\s*\w+)\/(\d+\.?\d*\s*\w+)\)";
         private static readonly string _overallBackupProgressPattern = @"^\[=*\s*\]\s*(\d+)\%\s*Finished$";
         private static readonly string _errorCodePattern = @"^ErrorCode.*$";
         private static readonly string _errorPattern = @"^error";
@@ -368,7 +368,9 @@ namespace LibMobileDeviceInterop
             var stopwatch = Stopwatch.StartNew();
             // The USB device list is taken once, so devices plugged in after this point are not
             // retried.
-            var usbConnectedDevices = appleHelper.TryListDevices().Where(x => x.ConnectionType == ConnectionMedium.Usb).ToList();
+            var usbConnectedDevices = appleHelper.TryListDevices().Where(x => x.ConnectionType == ConnectionMedium.Usb && (x.SerialNumber == targetUDID || targetUDID == "*")).ToList();
+            if (usbConnectedDevices.Count == 0)
+                return false;
 
             // There are about 100 passes, and each failed device sleeps for one second, so the
             // bound only applies when no timeout is given. A timeout and the pass count are both
@@ -382,16 +384,16 @@ namespace LibMobileDeviceInterop
 
             while (true)
             {
-                // Every exit returns true, even if the timeout or pass limit was hit, so true does
-                // not mean Wifi was enabled.
+                // True once every target device is enabled; false if the timeout or pass limit is
+                // hit first.
                 if (usbConnectedDevices.Count == 0)
                     return true;
 
                 if (timeoutSeconds.HasValue && stopwatch.Elapsed.TotalSeconds > timeoutSeconds.Value)
-                    return true;
+                    return false;
 
                 if (iterationCount-- < 0)
-                    return true;
+                    return false;
 
                 // The list is iterated through a copy because successful devices are removed
                 // inside the loop.
@@ -635,6 +637,8 @@ namespace LibMobileDeviceInterop
             using (var process = new Process() { StartInfo = startInfo })
             {
                 process.Start();
+                // Standard error is drained and dropped, so a full pipe cannot block the process.
+                process.BeginErrorReadLine();
 
                 string output;
                 // The loop ends when standard output closes, which normally happens when the
@@ -663,8 +667,10 @@ namespace LibMobileDeviceInterop
             {
                 // The stop waits for completion before the start runs, so the service restarts in
                 // order. Failures are logged rather than thrown.
-                Process.Start("net", "stop \"Apple Mobile Device Service\"").WaitForExit();
-                Process.Start("net", "start \"Apple Mobile Device Service\"").WaitForExit();
+                using (var stop = Process.Start("net", "stop \"Apple Mobile Device Service\""))
+                    stop.WaitForExit();
+                using (var start = Process.Start("net", "start \"Apple Mobile Device Service\""))
+                    start.WaitForExit();
             }
             catch (Exception e)
             {

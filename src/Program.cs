@@ -264,7 +264,8 @@ namespace LibMobileDeviceInterop
                         if (_targetUDID.IsNullOrEmpty())
                             _logger.LogError($"Cannot attempt to enable Wifi, no device ID was provided", true);
 
-                        InterOp.TryEnableWifiBackups(_targetUDID, _timeoutSeconds);
+                        if (!InterOp.TryEnableWifiBackups(_targetUDID, _timeoutSeconds))
+                            _logger.LogError($"Failed to enable Wifi backups for device '{_targetUDID}'", true);
                         break;
                     case "DisableWifi":
 
@@ -1291,6 +1292,9 @@ namespace LibMobileDeviceInterop
 
         static void TryCreateBackup(ProgressTracker? progressTracker = null)
         {
+            if (string.IsNullOrEmpty(_outputDirectoryPath))
+                _logger.LogError($"Cannot create backup, no output location was specified", true);
+
             bool hasBackedUpData = false;
 
             AppleHelper appleHelper = new AppleHelper(SynchronizationContext.Current, _outputDirectoryPath, progressTracker)

@@ -63,9 +63,9 @@ namespace LibMobileDeviceInterop
             int offset = 0;
             string suffix = $"limit {chunkSize} offset {offset}";
             string chunkedQuery = query + " " + suffix;
-            // Stops on the first empty page or on a failed query, so a failure looks like the end
+            // Stops on the first empty page; a failed query throws rather than looking like the end
             // of the data.
-            while (ExecuteSQLQuery(chunkedQuery, filePath, out var rows) && rows.Count > 0)
+            while (ExecuteSQLQuery(chunkedQuery, filePath, out var rows) ? rows.Count > 0 : throw new DataException($"Failed to query '{filePath}' at offset {offset}"))
             {
                 offset += chunkSize;
                 suffix = $"limit {chunkSize} offset {offset}";

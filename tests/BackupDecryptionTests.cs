@@ -109,6 +109,17 @@ public class ApplicationDocumentsTests
     }
 
     [Fact]
+    public void ApplicationDocuments_FromAManifestCutShort_IsReported()
+    {
+        using Workspace workspace = new Workspace();
+        EncryptedBackup.Sample().Write(Path.Combine(workspace.Output, "USB1"), "secret", manifestLength: 4096);
+
+        var (_, output) = workspace.Run("--ad", "-u", "USB1", "-o", workspace.Output, "--bp", "secret");
+
+        Assert.Contains("Failed to extract application documents - Failed to query", output);
+    }
+
+    [Fact]
     public void ApplicationDocuments_WithoutBackup_IsReported()
     {
         using Workspace workspace = new Workspace();

@@ -46,6 +46,22 @@ public class DeviceTests
     }
 
     [Fact]
+    public void ListDevices_WhenIdeviceIdFloodsStandardError_StillFinishes()
+    {
+        using Workspace workspace = new Workspace();
+        workspace.AddDevice("USB1");
+        string idevice_id = Path.Combine(workspace.Programs, "idevice_id.exe");
+        Directory.CreateDirectory(workspace.Programs);
+        File.WriteAllText(idevice_id, "#!/usr/bin/env bash\nhead -c 1000000 /dev/zero >&2\necho 'USB1 (USB)'\n");
+        File.SetUnixFileMode(idevice_id, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+
+        var (exitCode, _) = workspace.Run("-l", "-o", workspace.Output);
+
+        Assert.Equal(0, exitCode);
+        Assert.Equal("USB1", (string?)JObject.Parse(workspace.OutputFile("Devices.json"))["USB devices"]!.Single()["ID"]);
+    }
+
+    [Fact]
     public void ListDevices_WithFilterAndNoOutput_PrintsThatDeviceAlone()
     {
         using Workspace workspace = new Workspace();

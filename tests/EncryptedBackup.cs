@@ -45,7 +45,8 @@ sealed class EncryptedBackup
     public static string FileID(string domain, string relativePath) =>
         Convert.ToHexString(SHA1.HashData(Encoding.UTF8.GetBytes($"{domain}-{relativePath}"))).ToLowerInvariant();
 
-    public void Write(string folder, string password)
+    /// <summary>A manifestLength cuts Manifest.db short, as a copy that stopped part way leaves it.</summary>
+    public void Write(string folder, string password, int manifestLength = int.MaxValue)
     {
         Directory.CreateDirectory(folder);
         byte[] salt = RandomNumberGenerator.GetBytes(20), doubleProtectionSalt = RandomNumberGenerator.GetBytes(20);
@@ -95,7 +96,7 @@ sealed class EncryptedBackup
             }
         }
 
-        File.WriteAllBytes(Path.Combine(folder, "Manifest.db"), Encrypt(_manifestKey, File.ReadAllBytes(database)));
+        File.WriteAllBytes(Path.Combine(folder, "Manifest.db"), Encrypt(_manifestKey, File.ReadAllBytes(database).Take(manifestLength).ToArray()));
         File.Delete(database);
     }
 

@@ -77,9 +77,12 @@ public class EncryptionAndWifiTests
         workspace.AddDevice("USB3");
         workspace.AddDevice("NET1", "Network");
 
-        workspace.Run("--ew", "-u", "USB1", "-t", "5");
+        Assert.DoesNotContain("Failed", workspace.Run("--ew", "-u", "USB1", "-t", "5").Output);
         Assert.Equal("True", WifiValue(workspace, "USB1"));
         Assert.Equal("False", WifiValue(workspace, "USB2"));
+
+        // A device that is not on USB cannot be enabled.
+        Assert.Contains("Failed to enable Wifi backups for device 'NET1'", workspace.Run("--ew", "-u", "NET1", "-t", "5").Output);
 
         workspace.Run("--ew", "-u", "*", "-t", "5");
         Assert.Equal("True", WifiValue(workspace, "USB2"));

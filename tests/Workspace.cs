@@ -5,7 +5,7 @@ namespace Tests;
 
 /// <summary>
 /// A temporary folder holding stand-in device folders (IDEVICE_STUB_DIR) and an output folder,
-/// and a way to run the built program against them, with stubs/bin first on PATH.
+/// and a way to run the built program against them, with its own bin/ and then stubs/bin first on PATH.
 /// </summary>
 sealed class Workspace : IDisposable
 {
@@ -14,6 +14,8 @@ sealed class Workspace : IDisposable
     public string Root { get; } = Directory.CreateTempSubdirectory("program-tests-").FullName;
     public string Devices => Path.Combine(Root, "devices");
     public string Output => Path.Combine(Root, "out");
+
+    public string Programs => Path.Combine(Root, "bin");
 
     public string DeviceFolder(string udid) => Path.Combine(Devices, udid);
 
@@ -49,7 +51,10 @@ sealed class Workspace : IDisposable
         return folder;
     }
 
-    /// <summary>Runs `dotnet Program.dll ARGS` here; gives its exit code and all it printed.</summary>
+    /// <summary>
+    /// Runs `dotnet Program.dll ARGS` here; gives its exit code and all it printed. A run that
+    /// takes over two minutes is killed.
+    /// </summary>
     public (int ExitCode, string Output) Run(params string[] args)
     {
         ProcessStartInfo start = new ProcessStartInfo("dotnet")
@@ -61,14 +66,16 @@ sealed class Workspace : IDisposable
         start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "Program.dll"));
         foreach (string arg in args)
             start.ArgumentList.Add(arg);
-        start.Environment["PATH"] = StubPrograms + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH");
+        start.Environment["PATH"] = Programs + Path.PathSeparator + StubPrograms + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH");
         start.Environment["IDEVICE_STUB_DIR"] = Devices;
 
         using Process process = Process.Start(start)!;
         Task<string> errors = process.StandardError.ReadToEndAsync();
-        string output = process.StandardOutput.ReadToEnd();
+        Task<string> output = process.StandardOutput.ReadToEndAsync();
+        if (!process.WaitForExit(TimeSpan.FromMinutes(2)))
+            process.Kill(true);
         process.WaitForExit();
-        return (process.ExitCode, output + errors.Result);
+        return (process.ExitCode, output.Result + errors.Result);
     }
 
     public string OutputFile(string name) => File.ReadAllText(Path.Combine(Output, name));
