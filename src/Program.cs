@@ -39,7 +39,7 @@ namespace LibMobileDeviceInterop
         private static bool _filterByCategory;
         private static bool _useInternalBackupCode;
         private static readonly string _filterCategoriesFilename = "CategoriesFilter.txt";
-        private static readonly string _encyptionChangeResultFilename = "EncryptionChangeResult.json";
+        private static readonly string _encryptionChangeResultFilename = "EncryptionChangeResult.json";
         private static HashSet<string> _filterCategoriesSet = new HashSet<string>();
 
         private static void ShowOptions()
@@ -229,7 +229,7 @@ namespace LibMobileDeviceInterop
 
                         if (!string.IsNullOrEmpty(_outputDirectoryPath))
                         {
-                            string outputPath = Path.Combine(_outputDirectoryPath, _encyptionChangeResultFilename);
+                            string outputPath = Path.Combine(_outputDirectoryPath, _encryptionChangeResultFilename);
                             File.WriteAllText(outputPath, encryptionResultJO?.ToString());
                         }
                         else
@@ -251,7 +251,7 @@ namespace LibMobileDeviceInterop
 
                         if (!string.IsNullOrEmpty(_outputDirectoryPath))
                         {
-                            string outputPath = Path.Combine(_outputDirectoryPath, _encyptionChangeResultFilename);
+                            string outputPath = Path.Combine(_outputDirectoryPath, _encryptionChangeResultFilename);
                             File.WriteAllText(outputPath, encryptionResultJO?.ToString());
                         }
                         else
