@@ -364,7 +364,7 @@ namespace LibMobileDeviceInterop
                 Directory.CreateDirectory(reportsDirectoryPath);
 
                 //AppleFileConduit
-                string conduitOutputDirectory = Path.Combine(_outputDirectoryPath, $"{_targetUDID}"); //Leave as {_targetUDID}
+                string backupOutputDirectory = Path.Combine(_outputDirectoryPath, $"{_targetUDID}"); //Leave as {_targetUDID}
                 string currentAfcOutputDirectory = Path.Combine(_outputDirectoryPath, appleHelper.AFCoutputFilePrefix);
                 string currentAfcReport = Path.Combine(_outputDirectoryPath, $"{appleHelper.AFCoutputFilePrefix}-Report.json");
 
@@ -372,8 +372,8 @@ namespace LibMobileDeviceInterop
                 string documentsDirectoryPathOfBackup = Path.Combine(_outputDirectoryPath, $"{_targetUDID}-Application-Documents");
 
                 //Backup
-                if (Directory.Exists(conduitOutputDirectory))
-                    Directory.Move(conduitOutputDirectory, backupDirectoryPath);
+                if (Directory.Exists(backupOutputDirectory))
+                    Directory.Move(backupOutputDirectory, backupDirectoryPath);
 
                 //Move files
                 progressTracker.SubOperation = "Moving AFC data";
