@@ -23,9 +23,9 @@ namespace LibMobileDeviceInterop
 			key = null;
 			try
 			{
-				using (Rfc2898DeriveBytes k2 = new Rfc2898DeriveBytes(password, salt, iterations, HashAlgorithmName.SHA256))
+				using (Rfc2898DeriveBytes deriveBytes = new Rfc2898DeriveBytes(password, salt, iterations, HashAlgorithmName.SHA256))
 				{
-					key = k2.GetBytes(desiredKeyLength);
+					key = deriveBytes.GetBytes(desiredKeyLength);
 					return true;
 				}
 			}
@@ -41,9 +41,9 @@ namespace LibMobileDeviceInterop
 			key = null;
 			try
 			{
-				using (Rfc2898DeriveBytes k2 = new Rfc2898DeriveBytes(password, salt, iterations, HashAlgorithmName.SHA1))
+				using (Rfc2898DeriveBytes deriveBytes = new Rfc2898DeriveBytes(password, salt, iterations, HashAlgorithmName.SHA1))
 				{
-					key = k2.GetBytes(desiredKeyLength);
+					key = deriveBytes.GetBytes(desiredKeyLength);
 					return true;
 				}
 			}
