@@ -366,7 +366,6 @@ namespace LibMobileDeviceInterop
                 //AppleFileConduit
                 string backupOutputDirectory = Path.Combine(_outputDirectoryPath, $"{_targetUDID}"); //Leave as {_targetUDID}
                 string currentAfcOutputDirectory = Path.Combine(_outputDirectoryPath, appleHelper.AFCoutputFilePrefix);
-                string currentAfcReport = Path.Combine(_outputDirectoryPath, $"{appleHelper.AFCoutputFilePrefix}-Report.json");
 
                 //Application documents
                 string documentsDirectoryPathOfBackup = Path.Combine(_outputDirectoryPath, $"{_targetUDID}-Application-Documents");

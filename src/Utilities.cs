@@ -38,7 +38,6 @@ namespace LibMobileDeviceInterop
                         using (var sqlReader = sqlCmd.ExecuteReader())
                         {
                             dt.Load(sqlReader);
-                            var errors = dt.GetErrors();
                             foreach(DataRow row in dt.Rows)
                             {
                                 rows.Add(row);
